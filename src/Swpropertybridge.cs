@@ -464,12 +464,12 @@ namespace SOLVEpad
 
                 // Decimals comes from this document's own user prefs so the panel's
                 // rounding matches what the user set in Tools ▸ Options ▸ Document
-                // Properties ▸ Units ▸ Basic. swUserPreferenceIntegerValue_e=261 is
-                // swUnitsLinearDecimalDisplay per the SW API enum sheet.
+                // Properties ▸ Units ▸ Basic (Length, Decimals), which is
+                // swUnitsLinearDecimalPlaces in swUserPreferenceIntegerValue_e.
                 try
                 {
                     int d = doc.Extension.GetUserPreferenceInteger(
-                        (int)swUserPreferenceIntegerValue_e.swUnitsLinearDecimalDisplay, 0);
+                        (int)swUserPreferenceIntegerValue_e.swUnitsLinearDecimalPlaces, 0);
                     // Values outside 0 to 12 are replaced by 4, the same default used when the
                     // read throws.
                     if (d < 0 || d > 12) d = 4;
