@@ -886,7 +886,8 @@ namespace SOLVEpad
                 string units;
                 if (isAngularDim)
                 {
-                    units = "deg";
+                    // Labelled like the card: rad only for an explicit radians setting.
+                    units = doc.Extension.GetUserPreferenceInteger((int)swUserPreferenceIntegerValue_e.swUnitsAngular, 0) == (int)swAngleUnit_e.swRADIANS ? "rad" : "deg";
                 }
                 else
                 {

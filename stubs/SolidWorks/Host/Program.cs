@@ -70,6 +70,9 @@ namespace SolidWorks.Host
                         else Console.WriteLine("error: wait takes milliseconds");
                         continue;
                     }
+                    // A dialog may open a moment after the action that asks for it: wait for it.
+                    for (int tries = 0; line.StartsWith("dialog ") && tries < 200 && !(bool)window.Invoke((Func<bool>)actions.DialogOpen); tries++)
+                        Thread.Sleep(50);
                     window.Invoke((Action)(() => actions.Run(line)));
                 }
                 WaitIdle(window);

@@ -11,6 +11,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using SolidWorks.Interop.sldworks;
 
@@ -53,7 +54,7 @@ namespace SolidWorks.Host
                     case "save": mApp.UserSave(); break;
                     case "properties": mApp.UserCloseCommand(FileSummaryInfoCommand); break;
                     case "theme": Theme(words); break;
-                    case "post": RunInPage("chrome.webview.postMessage(" + JsString(rest.Replace("\\x1f", "\x1f")) + ")"); break;
+                    case "post": RunInPage("chrome.webview.postMessage(" + JsString(Regex.Replace(rest, @"\\x([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString())) + ")"); break;
                     case "link": Need(rest); RunInPage("window.open(" + JsString(rest) + ", '_blank')"); break;
                     case "script": Need(rest); RunInPage(rest); break;
                     case "reload": Browser().GetType().GetMethod("Reload").Invoke(Browser(), null); break;
@@ -125,6 +126,11 @@ namespace SolidWorks.Host
         /// Answers the open modal dialog as the user would: cancel, ok, or a file name typed into a
         /// file dialog and accepted.
         /// </summary>
+        public bool DialogOpen()
+        {
+            return Application.OpenForms.Cast<Form>().Any(f => f != mWindow && f.Visible);
+        }
+
         private void AnswerDialog(string answer)
         {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != mWindow && f.Visible);

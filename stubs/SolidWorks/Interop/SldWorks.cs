@@ -112,7 +112,8 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>
         /// The user opens a model file: it becomes visible and active, with FileOpenNotify2,
         /// DocumentLoadNotify2 (also for each component model an assembly loads, hidden) and
-        /// ActiveModelDocChangeNotify. A file already open is only activated.
+        /// ActiveModelDocChangeNotify. A file already open is only activated (with FileOpenNotify2 when
+        /// it was loaded hidden, as a component).
         /// </summary>
         public ModelDoc2 UserOpen(string path)
         {
@@ -121,6 +122,8 @@ namespace SolidWorks.Interop.sldworks
             ModelDoc2 open = FindOpen(full);
             if (open != null)
             {
+                // A model loaded hidden (an assembly's component) opens in its own window now.
+                if (!open.Visible) Fire(FileOpenNotify2, open.GetPathName());
                 Activate(open);
                 return open;
             }

@@ -42,6 +42,7 @@ namespace SolidWorks.Interop.swconst
         swMETER = 2,
         swINCHES = 3,
         swFEET = 4,
+        swMICRON = 8,
     }
 
     public enum swAngleUnit_e

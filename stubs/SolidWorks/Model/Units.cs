@@ -18,6 +18,7 @@ namespace SolidWorks.Model
                 case swLengthUnit_e.swCM: return 100.0;
                 case swLengthUnit_e.swINCHES: return 1.0 / 0.0254;
                 case swLengthUnit_e.swFEET: return 1.0 / 0.3048;
+                case swLengthUnit_e.swMICRON: return 1e6;
                 default: return 1.0;
             }
         }
