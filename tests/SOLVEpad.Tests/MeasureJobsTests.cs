@@ -158,11 +158,12 @@ namespace SOLVEpad.Tests
         {
             var s = new Session();
             string a = s.Model("A.sldprt", PartA);
-            s.Run("post measure:arm\nselect F1 E1 E2\npost measure:deselect:2\npost measure:deselect:3", a);
-            string after = Pushes(s, "post measure:deselect:2").Single();
+            s.Run("post measure:arm\nselect F1 E1 E2\npost measure:deselect:3\npost measure:deselect:3", a);
+            string after = Pushes(s, "post measure:deselect:3").Single();
             Assert.Contains("\"selectionCount\":2,\"entities\":[\"swSelFACES\",\"swSelEDGES\"]", after);
-            Assert.Contains("\"Length\":0.0255,", after);
-            Assert.Equal(new[] { after }, Pushes(s, "post measure:deselect:3"));
+            Assert.Contains("\"Length\":0.04,", after);
+            // Index 3 again (a page list not yet refreshed) is stale: nothing goes and the two left are pushed.
+            Assert.Equal(new[] { after }, Pushes(s, "post measure:deselect:3", 2));
         }
 
         [Fact]

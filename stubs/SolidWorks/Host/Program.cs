@@ -70,9 +70,7 @@ namespace SolidWorks.Host
                         else Console.WriteLine("error: wait takes milliseconds");
                         continue;
                     }
-                    // A dialog may open a moment after the action that asks for it: wait for it.
-                    for (int tries = 0; line.StartsWith("dialog ") && tries < 200 && !(bool)window.Invoke((Func<bool>)actions.DialogOpen); tries++)
-                        Thread.Sleep(50);
+                    if (line.StartsWith("dialog ")) { AnswerDialog(window, actions, line.Substring(7).Trim()); continue; }
                     window.Invoke((Action)(() => actions.Run(line)));
                 }
                 WaitIdle(window);
@@ -103,6 +101,28 @@ namespace SolidWorks.Host
                 t.GetCustomAttributes(typeof(ComVisibleAttribute), false).Cast<ComVisibleAttribute>().Any(c => c.Value));
             if (type == null) throw new InvalidOperationException("no ComVisible ISwAddin class with a Guid in " + dllPath);
             return (ISwAddin)Activator.CreateInstance(type);
+        }
+
+        /// <summary>
+        /// A dialog may open a moment after the action that asks for it, and Mono's file dialog may
+        /// still be filling in when it shows: wait for it to settle, answer, and answer again while
+        /// it stays open.
+        /// </summary>
+        private static void AnswerDialog(MainWindow window, UserActions actions, string answer)
+        {
+            Form dialog = null;
+            for (int tries = 0; tries < 200 && (dialog = (Form)window.Invoke((Func<Form>)actions.OpenDialog)) == null; tries++)
+                Thread.Sleep(50);
+            for (int attempt = 0; attempt < 5; attempt++)
+            {
+                Thread.Sleep(300);
+                WaitIdle(window);
+                bool firstTry = attempt == 0;
+                window.Invoke((Action)(() => actions.AnswerDialog(dialog, answer, firstTry)));
+                for (int tries = 0; tries < 20 && dialog != null && (bool)window.Invoke((Func<bool>)(() => dialog.Visible)); tries++)
+                    Thread.Sleep(50);
+                if (dialog == null || !(bool)window.Invoke((Func<bool>)(() => dialog.Visible))) return;
+            }
         }
 
         /// <summary>

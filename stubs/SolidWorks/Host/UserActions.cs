@@ -58,7 +58,6 @@ namespace SolidWorks.Host
                     case "link": Need(rest); RunInPage("window.open(" + JsString(rest) + ", '_blank')"); break;
                     case "script": Need(rest); RunInPage(rest); break;
                     case "reload": Browser().GetType().GetMethod("Reload").Invoke(Browser(), null); break;
-                    case "dialog": Need(rest); AnswerDialog(rest); break;
                     default: throw new ArgumentException("unknown action '" + verb + "'");
                 }
             }
@@ -122,33 +121,41 @@ namespace SolidWorks.Host
             return null;
         }
 
-        /// <summary>
-        /// Answers the open modal dialog as the user would: cancel, ok, or a file name typed into a
-        /// file dialog and accepted.
-        /// </summary>
-        public bool DialogOpen()
+        /// <summary>The open modal dialog, if any.</summary>
+        public Form OpenDialog()
         {
-            return Application.OpenForms.Cast<Form>().Any(f => f != mWindow && f.Visible);
+            return Application.OpenForms.Cast<Form>().LastOrDefault(f => f != mWindow && f.Visible);
         }
 
-        private void AnswerDialog(string answer)
+        /// <summary>
+        /// Answers a dialog as the user would: cancel, ok, or a file name typed into a file dialog
+        /// and accepted. Only the first try of an answer says what the dialog showed.
+        /// </summary>
+        public void AnswerDialog(Form dialog, string answer, bool firstTry)
         {
-            Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != mWindow && f.Visible);
-            if (dialog == null) throw new InvalidOperationException("no dialog is open");
-            Control name = Find(dialog, c => c.GetType() == typeof(ComboBox) && ((ComboBox)c).DropDownStyle != ComboBoxStyle.DropDownList);
-            Console.WriteLine("dialog \"" + dialog.Text + "\"" + (name != null ? " file name \"" + name.Text + "\"" : ""));
-            if (answer == "cancel" || answer == "ok")
+            try
             {
-                var button = Find(dialog, c => c is Button && c.Text.Replace("&", "").Trim().Equals(answer, StringComparison.OrdinalIgnoreCase)) as Button;
-                if (button != null) button.PerformClick();
-                else { dialog.DialogResult = answer == "ok" ? DialogResult.OK : DialogResult.Cancel; dialog.Close(); }
-                return;
+                if (dialog == null) throw new InvalidOperationException("no dialog is open");
+                Control name = Find(dialog, c => c.GetType() == typeof(ComboBox) && ((ComboBox)c).DropDownStyle != ComboBoxStyle.DropDownList);
+                if (firstTry) Console.WriteLine("dialog \"" + dialog.Text + "\"" + (name != null ? " file name \"" + name.Text + "\"" : ""));
+                if (answer == "cancel" || answer == "ok")
+                {
+                    var button = Find(dialog, c => c is Button && c.Text.Replace("&", "").Trim().Equals(answer, StringComparison.OrdinalIgnoreCase)) as Button;
+                    if (button != null) button.PerformClick();
+                    else { dialog.DialogResult = answer == "ok" ? DialogResult.OK : DialogResult.Cancel; dialog.Close(); }
+                    return;
+                }
+                if (name == null) throw new InvalidOperationException("the dialog has no file name box");
+                name.Text = answer;
+                var accept = Find(dialog, c => c is Button && new[] { "Save", "Open", "OK" }.Contains(c.Text.Replace("&", "").Trim())) as Button;
+                if (accept == null) throw new InvalidOperationException("the dialog has no Save or Open button");
+                accept.PerformClick();
             }
-            if (name == null) throw new InvalidOperationException("the dialog has no file name box");
-            name.Text = answer;
-            var accept = Find(dialog, c => c is Button && new[] { "Save", "Open", "OK" }.Contains(c.Text.Replace("&", "").Trim())) as Button;
-            if (accept == null) throw new InvalidOperationException("the dialog has no Save or Open button");
-            accept.PerformClick();
+            catch (Exception ex)
+            {
+                Console.WriteLine("error: " + ex.Message);
+            }
+            mWindow.Refresh(mApp.Describe());
         }
 
         private static string JsString(string text)
