@@ -178,7 +178,7 @@ namespace SOLVEpad.Tests
             Assert.Contains("\"selectionCount\":1,\"entities\":[\"swSelDIMENSIONS\"]", s.Single("onMeasureValues"));
             Assert.Contains("SOLVEpad bridge: select dimension D2@Sketch1@P.Part -> True", s.Log);
             Assert.Equal("{\"swName\":\"D9@Sketch9@A.Assembly\",\"file\":\"A\"}", s.Single("onSelectInactive"));
-            Assert.Empty(s.After("post select:D1@Sketch1@Gone.Part").Where(l => l.StartsWith("on")));
+            Assert.DoesNotContain(s.After("post select:D1@Sketch1@Gone.Part"), l => l.StartsWith("on"));
         }
 
         [Fact]
@@ -211,7 +211,7 @@ namespace SOLVEpad.Tests
             // P (open before the add-in) is closed while A uses it: hidden, not closed; closing A closes all three.
             s.Run("open " + a + "\nactivate P.sldprt\nclose\nclose", p);
             Assert.Equal(new[] { "{\"name\":\"Q\",\"type\":\"part\"}", "{\"name\":\"A\",\"type\":\"assembly\"}" }, s.Calls("onModelOpened"));
-            Assert.Empty(s.After("close").TakeWhile(l => l != "> close").Where(l => l.StartsWith("onModelClosed")));
+            Assert.DoesNotContain(s.After("close").TakeWhile(l => l != "> close"), l => l.StartsWith("onModelClosed"));
             Assert.Equal(new[] { "{\"name\":\"A\",\"type\":\"assembly\"}", "{\"name\":\"Q\",\"type\":\"part\"}", "{\"name\":\"P\",\"type\":\"part\"}" }, s.Calls("onModelClosed"));
         }
 

@@ -21,6 +21,10 @@ namespace SOLVEpad.Tests
         public string Output { get; private set; } = "";
         public string[] Lines { get; private set; } = new string[0];
         public string ExitInfo { get; private set; }
+        /// <summary>What the program wrote to standard error (the stand-ins' reports of failing handlers).</summary>
+        public string Errors { get; private set; } = "";
+        /// <summary>Folders put in front of PATH for the program (e.g. one holding a fake xdg-open).</summary>
+        public string PathPrefix;
 
         public Session(bool logging = false)
         {
@@ -57,6 +61,7 @@ namespace SOLVEpad.Tests
             };
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Dir, "data");
             psi.EnvironmentVariables["HOME"] = Dir;
+            if (PathPrefix != null) psi.EnvironmentVariables["PATH"] = PathPrefix + ":" + Environment.GetEnvironmentVariable("PATH");
             using (var process = Process.Start(psi))
             {
                 var output = new StringBuilder();
@@ -73,6 +78,7 @@ namespace SOLVEpad.Tests
                 if (!exited) { try { process.Kill(); } catch { } }
                 process.WaitForExit();
                 Output = output.ToString();
+                Errors = error.ToString();
                 Lines = Output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
                 ExitInfo = exited ? "exit " + process.ExitCode : "killed";
                 Assert.True(exited && process.ExitCode == 0, "program did not exit 0 (" + ExitInfo + "):\n" + Output + "\n" + error);

@@ -3,6 +3,7 @@
  * version and diagnostics, and saving the page as PDF, each through the start program.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -48,10 +49,22 @@ namespace SOLVEpad.Tests
         }
 
         [Fact]
-        public void ExternalLinksNeverOpenAPopUp()
+        public void ExternalLinksGoToTheDefaultBrowserOnlyForHttpAndNeverOpenAPopUp()
         {
-            var s = new Session().Run("link https://example.com/terms\nlink mailto:someone@example.com\nlink javascript:alert(1)");
+            var s = new Session();
+            string opened = Path.Combine(s.Dir, "opened.txt");
+            s.PathPrefix = Path.Combine(s.Dir, "bin");
+            Directory.CreateDirectory(s.PathPrefix);
+            File.WriteAllText(Path.Combine(s.PathPrefix, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + opened + "'\n");
+            Process.Start("chmod", "+x " + Path.Combine(s.PathPrefix, "xdg-open")).WaitForExit();
+            s.Run("link https://example.com/terms\nlink mailto:someone@example.com\nlink javascript:alert(1)\nwait 300");
             Assert.DoesNotContain(s.Lines, l => l.StartsWith("popup "));
+            // Only the https link reaches Process.Start: the shell hands it to xdg-open, or, where Mono
+            // can't shell-execute a URL (Debian's Mono 6.8), Process.Start throws in the handler.
+            int tried = s.Errors.Split('\n').Count(l => l.Contains("NewWindowRequested handler threw") && l.Contains("Process.Start"));
+            string[] handed = File.Exists(opened) ? File.ReadAllLines(opened) : new string[0];
+            Assert.Equal(1, tried + handed.Length);
+            Assert.All(handed, url => Assert.Equal("https://example.com/terms", url));
         }
 
         [Fact]
