@@ -10,8 +10,8 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
 using System.Windows.Forms;
 using SolidWorks.Interop.sldworks;
 
@@ -54,8 +54,8 @@ namespace SolidWorks.Host
                     case "save": mApp.UserSave(); break;
                     case "properties": mApp.UserCloseCommand(FileSummaryInfoCommand); break;
                     case "theme": Theme(words); break;
-                    case "post": RunInPage("chrome.webview.postMessage(" + JsString(Regex.Replace(rest, @"\\x([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString())) + ")"); break;
-                    case "link": Need(rest); RunInPage("window.open(" + JsString(rest) + ", '_blank')"); break;
+                    case "post": RunInPage("chrome.webview.postMessage(" + HttpUtility.JavaScriptStringEncode(Regex.Replace(rest, @"\\x([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString()), true) + ")"); break;
+                    case "link": Need(rest); RunInPage("window.open(" + HttpUtility.JavaScriptStringEncode(rest, true) + ", '_blank')"); break;
                     case "script": Need(rest); RunInPage(rest); break;
                     case "reload": Browser().GetType().GetMethod("Reload").Invoke(Browser(), null); break;
                     default: throw new ArgumentException("unknown action '" + verb + "'");
@@ -156,18 +156,6 @@ namespace SolidWorks.Host
                 Console.WriteLine("error: " + ex.Message);
             }
             mWindow.Refresh(mApp.Describe());
-        }
-
-        private static string JsString(string text)
-        {
-            var sb = new StringBuilder("\"");
-            foreach (char c in text)
-            {
-                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-                else if (c < 0x20 || c == '\u2028' || c == '\u2029') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else sb.Append(c);
-            }
-            return sb.Append('"').ToString();
         }
     }
 }

@@ -1,6 +1,6 @@
 /*
- * Stand-in for SolidWorks' Measure. Calculate(null) measures the document's current selection
- * (Calculate with an object[] measures the entities in it). Only entities are measured; each
+ * Stand-in for SolidWorks' Measure. Calculate(null) measures the document's current selection.
+ * Only entities are measured; each
  * lists its own values in the model file ("entity F1 swSelFACES Area=0.0012 Perimeter=0.14"), in
  * system units (m, m2, rad). The rules, one each:
  *   - Calculate returns false when no entity is measured (nothing selected, or only dimensions);
@@ -44,8 +44,7 @@ namespace SolidWorks.Interop.sldworks
         public bool Calculate(object EntityArray)
         {
             mValues.Clear();
-            IEnumerable<object> items = EntityArray == null ? mDoc.ISelectionManager.Items : (EntityArray as object[] ?? new object[0]);
-            List<Entity> measured = items.OfType<Entity>().ToList();
+            List<Entity> measured = mDoc.ISelectionManager.Items.OfType<Entity>().ToList();
             if (measured.Count == 0) return false;
             foreach (string name in mNumbers)
             {

@@ -47,7 +47,6 @@ namespace SolidWorks.Interop.sldworks
         internal readonly Dictionary<int, int> Prefs = new Dictionary<int, int>
         {
             { (int)swUserPreferenceIntegerValue_e.swUnitsLinear, (int)swLengthUnit_e.swMM },
-            { (int)swUserPreferenceIntegerValue_e.swUnitsLinearDecimalDisplay, 1 }, // swFractionDisplay_e.swDECIMAL
             { (int)swUserPreferenceIntegerValue_e.swUnitsLinearDecimalPlaces, 2 },
             { (int)swUserPreferenceIntegerValue_e.swUnitsAngular, (int)swAngleUnit_e.swDEGREES },
             { (int)swUserPreferenceIntegerValue_e.swUnitsAngularDecimalPlaces, 2 },

@@ -26,8 +26,7 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>A document preference (swUserPreferenceIntegerValue_e); 0 for one the stand-in does not keep.</summary>
         public int GetUserPreferenceInteger(int UserPreferenceValue, int UserPreferenceOption)
         {
-            int v;
-            return mDoc.Prefs.TryGetValue(UserPreferenceValue, out v) ? v : 0;
+            return mDoc.Pref((swUserPreferenceIntegerValue_e)UserPreferenceValue);
         }
 
         /// <summary>The mass properties of a part or assembly whose file has a mass line; otherwise null.</summary>
@@ -37,10 +36,10 @@ namespace SolidWorks.Interop.sldworks
             return new MassProperty(mDoc);
         }
 
-        /// <summary>"" gives the document-level properties; a configuration name gives an empty manager (no per-configuration properties here).</summary>
+        /// <summary>The document-level properties (the stand-in has no per-configuration ones).</summary>
         public CustomPropertyManager get_CustomPropertyManager(string Configuration)
         {
-            return string.IsNullOrEmpty(Configuration) ? mDoc.Properties : new CustomPropertyManager(mDoc);
+            return mDoc.Properties;
         }
 
         public Measure CreateMeasure() { return new Measure(mDoc); }
@@ -72,23 +71,12 @@ namespace SolidWorks.Interop.sldworks
         }
 
         /// <summary>
-        /// Selects by name: type "DIMENSION" finds a dimension by its short or full name; "FACE",
-        /// "EDGE", "VERTEX" (or "") an entity by id. Append false replaces the selection.
+        /// Selects by name: type "DIMENSION" finds a dimension by its short or full name, any other
+        /// type an entity by id. Append false replaces the selection.
         /// </summary>
         public bool SelectByID2(string Name, string Type, double X, double Y, double Z, bool Append, int Mark, object Callout, int SelectOption)
         {
-            object item;
-            string type = (Type ?? "").ToUpperInvariant();
-            if (type == "DIMENSION") item = mDoc.FindDimension(Name);
-            else
-            {
-                Entity e = mDoc.FindEntity(Name);
-                bool kind = e != null && (type == "" ||
-                    (type == "FACE" && e.SelectType == swSelectType_e.swSelFACES) ||
-                    (type == "EDGE" && e.SelectType == swSelectType_e.swSelEDGES) ||
-                    (type == "VERTEX" && e.SelectType == swSelectType_e.swSelVERTICES));
-                item = kind ? e : null;
-            }
+            object item = Type == "DIMENSION" ? (object)mDoc.FindDimension(Name) : mDoc.FindEntity(Name);
             if (item == null) return false;
             if (!Append) mDoc.ISelectionManager.Clear();
             mDoc.ISelectionManager.Add(item, Mark);

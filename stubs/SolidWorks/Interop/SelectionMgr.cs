@@ -41,14 +41,14 @@ namespace SolidWorks.Interop.sldworks
             return Index >= 1 && Index <= mItems.Count ? mItems[Index - 1].Value : -1;
         }
 
-        /// <summary>Deselects the item at an index (an int, or an int[] of indexes) among those of that mark; returns how many were removed.</summary>
+        /// <summary>Deselects the item at an index among those of that mark; returns how many were removed (0 or 1).</summary>
         public int DeSelect2(object IndexArray, int Mark)
         {
-            int[] indexes = IndexArray is int ? new[] { (int)IndexArray } : IndexArray as int[] ?? new int[0];
             List<KeyValuePair<object, int>> marked = Marked(Mark);
-            var gone = indexes.Where(i => i >= 1 && i <= marked.Count).Distinct().Select(i => marked[i - 1]).ToList();
-            foreach (var entry in gone) mItems.Remove(entry);
-            return gone.Count;
+            int index = IndexArray is int ? (int)IndexArray : 0;
+            if (index < 1 || index > marked.Count) return 0;
+            mItems.Remove(marked[index - 1]);
+            return 1;
         }
 
         public SelectData CreateSelectData() { return new SelectData(); }

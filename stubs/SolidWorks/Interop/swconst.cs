@@ -28,7 +28,6 @@ namespace SolidWorks.Interop.swconst
     {
         swDetailingLinearDimPrecision = 24,
         swUnitsLinear = 47,
-        swUnitsLinearDecimalDisplay = 48,
         swUnitsLinearDecimalPlaces = 49,
         swUnitsAngular = 51,
         swUnitsAngularDecimalPlaces = 52,

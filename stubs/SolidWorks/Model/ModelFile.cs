@@ -105,8 +105,6 @@ namespace SolidWorks.Model
                     int eq = line.IndexOf('=');
                     string name = eq < 0 ? "" : line.Substring(4, eq - 4).Trim();
                     if (name.Length == 0) throw new FormatException("prop takes <name> = <value>");
-                    if (Props.Exists(p => p.Key.Equals(name, StringComparison.OrdinalIgnoreCase)))
-                        throw new FormatException("property '" + name + "' is listed twice");
                     Props.Add(new KeyValuePair<string, string>(name, line.Substring(eq + 1).Trim()));
                     break;
                 }
@@ -121,9 +119,6 @@ namespace SolidWorks.Model
                         else if (w[i] == "component" && i + 1 < w.Length) d.Component = w[++i];
                         else throw new FormatException("unexpected '" + w[i] + "' in a dim line");
                     }
-                    if (Dims.Exists(x => x.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase) &&
-                                         string.Equals(x.Component, d.Component, StringComparison.OrdinalIgnoreCase)))
-                        throw new FormatException("dimension " + d.Name + " is listed twice");
                     Dims.Add(d);
                     break;
                 }
@@ -144,8 +139,6 @@ namespace SolidWorks.Model
                         string text = w[i].Substring(eq + 1);
                         e.Values[key] = text == "true" ? 1 : text == "false" ? 0 : Num(text);
                     }
-                    if (Entities.Exists(x => x.Id.Equals(e.Id, StringComparison.OrdinalIgnoreCase)))
-                        throw new FormatException("entity " + e.Id + " is listed twice");
                     Entities.Add(e);
                     break;
                 }
@@ -155,8 +148,6 @@ namespace SolidWorks.Model
                     if (w.Length < 3) throw new FormatException("component takes <name> <path>");
                     string rest = line.Substring(line.IndexOf(w[1], "component".Length, StringComparison.Ordinal) + w[1].Length).Trim();
                     string dir = System.IO.Path.GetDirectoryName(Path) ?? "";
-                    if (Components.Exists(c => c.Name.Equals(w[1], StringComparison.OrdinalIgnoreCase)))
-                        throw new FormatException("component " + w[1] + " is listed twice");
                     Components.Add(new ComponentLine { Name = w[1], Path = System.IO.Path.GetFullPath(System.IO.Path.Combine(dir, rest)) });
                     break;
                 }

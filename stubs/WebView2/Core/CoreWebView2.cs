@@ -7,7 +7,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Jint;
@@ -29,7 +28,6 @@ namespace Microsoft.Web.WebView2.Core
         private readonly int _uiThreadId;
         private Engine _engine;          // touched on the UI thread only
         private string _source = "about:blank";
-        private ulong _navigationId;
         private bool _closed;
 
         internal CoreWebView2(WebView2Control control, CoreWebView2Environment environment)
@@ -45,9 +43,6 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2Settings Settings { get { VerifyAccess(); return _settings; } }
 
         public CoreWebView2Environment Environment { get { VerifyAccess(); return _environment; } }
-
-        /// <summary>The URL last passed to Navigate ("about:blank" before that).</summary>
-        public string Source { get { VerifyAccess(); return _source; } }
 
         /// <summary>Raised (posted, on the UI thread) after each Navigate or Reload.</summary>
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
@@ -181,11 +176,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private Engine NewEngine()
         {
-            var engine = new Engine(o =>
-            {
-                o.TimeoutInterval(TimeSpan.FromSeconds(10));
-                o.LimitRecursion(1000);
-            });
+            var engine = new Engine();
             engine.SetValue("__host_print", new Action<string>(PrintLine));
             engine.SetValue("__host_postMessage", new Action<bool, string, string>(OnPagePostMessage));
             engine.SetValue("__host_open", new Action<string>(OnPageWindowOpen));
@@ -199,7 +190,6 @@ namespace Microsoft.Web.WebView2.Core
             PrintLine("navigate " + _source);
             Engine engine = NewEngine();
             _engine = engine;
-            bool ok = true;
             string path = Path.Combine(Path.GetDirectoryName(typeof(CoreWebView2).Assembly.Location) ?? ".", PageFileName);
             try
             {
@@ -207,11 +197,9 @@ namespace Microsoft.Web.WebView2.Core
             }
             catch (Exception ex)
             {
-                ok = false;
                 PrintLine("error stand-in page not loaded (" + path + "): " + Describe(ex));
             }
-            ulong id = ++_navigationId;
-            Post(() => Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(ok, id), nameof(NavigationCompleted)), null);
+            Post(() => Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(), nameof(NavigationCompleted)), null);
         }
 
         private string RunScript(string script)
@@ -232,10 +220,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Deliver(string text)
         {
-            // Evaluated as a script (not Engine.Invoke) so the engine's time limit starts afresh.
-            string script = "(function(t){ var w = window.chrome && window.chrome.webview; " +
-                            "if (w && w.__deliver) w.__deliver(t); })(" + JsStringLiteral(text) + ")";
-            try { _engine.Evaluate(script); }
+            try { _engine.Invoke(_engine.Evaluate("window.chrome.webview.__deliver"), text); }
             catch (Exception ex) when (!(ex is OutOfMemoryException)) { PrintLine("error " + Describe(ex)); }
         }
 
@@ -256,7 +241,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private void OnPagePostMessage(bool isString, string text, string json)
         {
-            var args = new CoreWebView2WebMessageReceivedEventArgs(_source, json ?? "null", isString ? (text ?? "") : null);
+            var args = new CoreWebView2WebMessageReceivedEventArgs(json ?? "null", isString ? (text ?? "") : null);
             Post(() => Raise(WebMessageReceived, args, nameof(WebMessageReceived)), null);
         }
 
@@ -282,27 +267,6 @@ namespace Microsoft.Web.WebView2.Core
                 try { h(this, args); }
                 catch (Exception ex) { PageOutput.Diagnostic(name + " handler threw " + ex); }
             }
-        }
-
-        private static string JsStringLiteral(string s)
-        {
-            var sb = new StringBuilder(s.Length + 2).Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < 0x20 || c == '\u2028' || c == '\u2029') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            return sb.Append('"').ToString();
         }
     }
 }

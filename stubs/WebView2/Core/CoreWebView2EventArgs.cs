@@ -6,31 +6,17 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, ulong navigationId)
-        {
-            IsSuccess = isSuccess;
-            NavigationId = navigationId;
-        }
-
-        /// <summary>False only when the stand-in page script could not be loaded.</summary>
-        public bool IsSuccess { get; }
-
-        public ulong NavigationId { get; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
         private readonly string _asString;
 
-        internal CoreWebView2WebMessageReceivedEventArgs(string source, string webMessageAsJson, string asString)
+        internal CoreWebView2WebMessageReceivedEventArgs(string webMessageAsJson, string asString)
         {
-            Source = source;
             WebMessageAsJson = webMessageAsJson;
             _asString = asString;
         }
-
-        /// <summary>URL of the page that posted the message.</summary>
-        public string Source { get; }
 
         /// <summary>The message as JSON: a posted string arrives quoted ("\"pull:mass\""), an object as its JSON text.</summary>
         public string WebMessageAsJson { get; }

@@ -13,8 +13,6 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private const int KeptLines = 1000;
-
         private readonly TextBox _text;
         private readonly List<string> _lines = new List<string>();
         private readonly int _uiThreadId;
@@ -42,19 +40,14 @@ namespace Microsoft.Web.WebView2.WinForms
 
         /// <summary>
         /// Call on the UI thread. Completes later (posted) with CoreWebView2 set; a second call returns the
-        /// same task, and a call with a different environment after that throws ArgumentException.
+        /// same task.
         /// </summary>
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
             if (IsDisposed) throw new ObjectDisposedException(nameof(WebView2));
             if (Thread.CurrentThread.ManagedThreadId != _uiThreadId)
                 throw new InvalidOperationException("EnsureCoreWebView2Async must be called on the UI thread.");
-            if (_initializing != null)
-            {
-                if (environment != null && CoreWebView2 != null && !ReferenceEquals(environment, CoreWebView2.Environment))
-                    throw new ArgumentException("WebView2 was already initialized with a different CoreWebView2Environment.", nameof(environment));
-                return _initializing;
-            }
+            if (_initializing != null) return _initializing;
             if (!(_uiContext is WindowsFormsSynchronizationContext)) _uiContext = SynchronizationContext.Current;
 
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -107,15 +100,7 @@ namespace Microsoft.Web.WebView2.WinForms
         internal void ShowLine(string line)
         {
             _lines.Add(line);
-            if (_lines.Count > KeptLines + KeptLines / 4)
-            {
-                _lines.RemoveRange(0, _lines.Count - KeptLines);
-                _text.Text = string.Join(System.Environment.NewLine, _lines) + System.Environment.NewLine;
-            }
-            else
-            {
-                _text.AppendText(line + System.Environment.NewLine);
-            }
+            _text.AppendText(line + System.Environment.NewLine);
         }
 
         internal void ClearPage()

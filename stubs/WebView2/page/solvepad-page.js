@@ -22,7 +22,7 @@ var window = globalThis;
     }
     print('console ' + parts.join(' '));
   }
-  window.console = { log: log, info: log, warn: log, error: log, debug: log };
+  window.console = { log: log };
 
   // chrome.webview: postMessage raises WebMessageReceived in the host; the host's PostWebMessageAsString
   // reaches the 'message' listeners through __deliver, each listener getting { data: text }.
@@ -36,10 +36,6 @@ var window = globalThis;
       },
       addEventListener: function (type, listener) {
         if (type === 'message' && typeof listener === 'function' && listeners.indexOf(listener) < 0) listeners.push(listener);
-      },
-      removeEventListener: function (type, listener) {
-        var i = listeners.indexOf(listener);
-        if (type === 'message' && i >= 0) listeners.splice(i, 1);
       },
       __deliver: function (text) {
         var list = listeners.slice();
