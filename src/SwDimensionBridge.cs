@@ -1379,9 +1379,9 @@ namespace SOLVEpad
         /// <summary>True only for angular dims.</summary>
         private static bool IsAngularDimension(Dimension dim)
         {
-            // Compares the dimension's GetType() code with the angular type; any exception counts
-            // as not angular.
-            try { return dim.GetType() == (int)swDimensionType_e.swAngularDimension; }
+            // Compares the dimension's GetType() parameter-type code with the angular one; any
+            // exception counts as not angular.
+            try { return dim.GetType() == (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular; }
             catch { return false; }
         }
 

@@ -260,7 +260,7 @@ namespace SOLVEpad
 
         /// <summary>
         /// Page size + orientation applied to the PDF. WebView2 takes page width/height in inches,
-        /// so A4 = 8.27 × 11.69 and Letter = 8.5 × 11, with both swapped for landscape. Margins are
+        /// so A4 = 8.27 × 11.69 and Letter = 8.5 × 11, turned by Orientation for landscape. Margins are
         /// uniform MarginIn on all four sides.
         /// </summary>
         private CoreWebView2PrintSettings BuildPrintSettings(string size, string orientation)
@@ -279,9 +279,8 @@ namespace SOLVEpad
 
             if (isLandscape)
             {
-                // Landscape swaps the explicit dimensions as well as setting Orientation; for
-                // example, A4 landscape becomes 11.69 wide by 8.27 high.
-                double swap = w; w = h; h = swap;
+                // Landscape keeps the portrait dimensions and sets Orientation, which turns the
+                // page; for example, A4 landscape becomes 11.69 wide by 8.27 high.
                 try { settings.Orientation = CoreWebView2PrintOrientation.Landscape; } catch { }
             }
             else

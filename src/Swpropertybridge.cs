@@ -814,7 +814,7 @@ namespace SOLVEpad
                     {
                         var d = o as ModelDoc2;
                         if (d == null) continue;
-                        if (DocMatchesOwner(d, owner)) return d;
+                        if (DocMatchesOwner(d, owner) && DocMatchesType(d, swName)) return d;
                     }
                     return null;
                 }
@@ -825,7 +825,21 @@ namespace SOLVEpad
             }
 
             var active = _swApp.IActiveDoc2;
-            return (active != null && DocMatchesOwner(active, owner)) ? active : null;
+            return (active != null && DocMatchesOwner(active, owner) && DocMatchesType(active, swName)) ? active : null;
+        }
+
+        private static bool DocMatchesType(ModelDoc2 d, string swName)
+        {
+            // A .Part, .Assembly or .Drawing suffix (any case), as ExtFor writes it, must name the
+            // document's own type, so a same-named drawing or assembly is passed over; any other
+            // suffix, or an unreadable type, lets the name decide.
+            try
+            {
+                string ext = Path.GetExtension(swName.Substring(swName.LastIndexOf('@') + 1)).ToLowerInvariant();
+                if (ext != ".part" && ext != ".assembly" && ext != ".drawing") return true;
+                return ExtFor(d.GetType()).ToLowerInvariant() == ext;
+            }
+            catch { return true; }
         }
 
         private static bool DocMatchesOwner(ModelDoc2 d, string owner)
@@ -870,7 +884,7 @@ namespace SOLVEpad
         private static string ExtFor(int docType)
         {
             // Anything other than assembly or drawing, including an unknown type, gets .Part.
-            // OwnerModelName strips this suffix again, so it takes no part in document lookup.
+            // OwnerModelName strips this suffix again; DocMatchesType checks it against the type.
             switch (docType)
             {
                 case (int)swDocumentTypes_e.swDocASSEMBLY: return ".Assembly";

@@ -227,10 +227,12 @@ namespace SOLVEpad.Tests
             var s = new Session();
             string dotted = s.Model("Bracket.v2.sldprt", Bracket);
             string other = s.Model("Other.sldprt", "mass 1 0.001 0.1\nprop Material = Brass\n");
-            // Other is opened last and stays active throughout: every hit below is a background model.
+            // The same-named drawing opens first; Other is opened last and stays active throughout:
+            // every hit below is a background model.
             s.Run("post refreshmass:Mass@Bracket.v2.Part\npost refreshprop:material@BRACKET.V2.Part\n" +
-                  "post refreshmass:Mass@Bracket.v2.sldprt.Part\npost refreshprop:Material@Bracket.Part\npost refreshprop:Material@Other",
-                  dotted, other);
+                  "post refreshmass:Mass@Bracket.v2.sldprt.Part\npost refreshprop:Material@Bracket.Part\npost refreshprop:Material@Other\n" +
+                  "post refreshprop:Drawn@Bracket.v2.Drawing",
+                  s.Model("Bracket.v2.slddrw", Drawing), dotted, other);
             Assert.Equal(new[]
             {
                 "{\"kind\":\"mass\",\"swName\":\"Mass@Bracket.v2.Part\",\"ok\":true,\"value\":250,\"units\":\"g\",\"docValue\":250,\"docUnits\":\"g\",\"decimals\":3}",
@@ -239,6 +241,7 @@ namespace SOLVEpad.Tests
                 // Bracket is only a prefix of Bracket.v2: no match.
                 PropFail("Material@Bracket.Part", "part_closed"),
                 PropOk("Material@Other", "Brass", false),
+                PropOk("Drawn@Bracket.v2.Drawing", "Ann", false),
             }, Replies(s, "onSwValue"));
         }
     }

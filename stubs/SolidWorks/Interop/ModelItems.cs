@@ -57,7 +57,7 @@ namespace SolidWorks.Interop.sldworks
         public int GetPrimaryPrecision2() { return mPrecision; }
 
         /// <summary>swDimensionType_e: swAngularDimension or swLinearDimension.</summary>
-        public int Type2 { get { return Dimension.GetType(); } }
+        public int Type2 { get { return (int)(Dimension.Angular ? swDimensionType_e.swAngularDimension : swDimensionType_e.swLinearDimension); } }
     }
 
     public class Dimension
@@ -79,10 +79,10 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>The value as the user reads it, in the document's length (or angle) unit.</summary>
         public double Value { get; set; }
 
-        /// <summary>swDimensionType_e: swAngularDimension or swLinearDimension.</summary>
+        /// <summary>swDimensionParamType_e: swDimensionParamTypeDoubleAngular or swDimensionParamTypeDoubleLinear.</summary>
         public new int GetType()
         {
-            return (int)(Angular ? swDimensionType_e.swAngularDimension : swDimensionType_e.swLinearDimension);
+            return (int)(Angular ? swDimensionParamType_e.swDimensionParamTypeDoubleAngular : swDimensionParamType_e.swDimensionParamTypeDoubleLinear);
         }
     }
 

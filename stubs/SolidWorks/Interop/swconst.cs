@@ -65,6 +65,13 @@ namespace SolidWorks.Interop.swconst
         swAngularDimension = 3,
     }
 
+    /// <summary>What Dimension.GetType returns: the kind of value the dimension holds.</summary>
+    public enum swDimensionParamType_e
+    {
+        swDimensionParamTypeDoubleLinear = 1,
+        swDimensionParamTypeDoubleAngular = 2,
+    }
+
     public enum swDestroyNotifyType_e
     {
         swDestroyNotifyDestroy = 0,

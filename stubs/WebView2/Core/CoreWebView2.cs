@@ -120,7 +120,7 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>
-        /// Writes a one-page PDF: MediaBox PageWidth*72 x PageHeight*72 points, the page's output lines in
+        /// Writes a one-page PDF: MediaBox PageWidth*72 x PageHeight*72 points (swapped for landscape), the page's output lines in
         /// Helvetica inside the margins. Completes true when written, false when the file can't be written.
         /// A null settings object means the defaults.
         /// </summary>

@@ -7,7 +7,7 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>Made by CoreWebView2Environment.CreatePrintSettings (or internally for a null settings argument).</summary>
         internal CoreWebView2PrintSettings() { }
 
-        /// <summary>Recorded only; PageWidth and PageHeight alone give the PDF page size.</summary>
+        /// <summary>Landscape swaps PageWidth and PageHeight on the PDF page.</summary>
         public CoreWebView2PrintOrientation Orientation { get; set; } = CoreWebView2PrintOrientation.Portrait;
 
         public double PageWidth { get; set; } = 8.5;

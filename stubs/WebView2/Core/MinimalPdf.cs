@@ -27,7 +27,9 @@ namespace Microsoft.Web.WebView2.Core
 
         internal static byte[] Build(IList<string> lines, CoreWebView2PrintSettings s)
         {
-            double w = s.PageWidth * 72, h = s.PageHeight * 72;
+            // Landscape turns the PageWidth x PageHeight sheet on its side, as the browser engine does.
+            bool landscape = s.Orientation == CoreWebView2PrintOrientation.Landscape;
+            double w = (landscape ? s.PageHeight : s.PageWidth) * 72, h = (landscape ? s.PageWidth : s.PageHeight) * 72;
             double left = s.MarginLeft * 72, right = w - s.MarginRight * 72;
             double top = h - s.MarginTop * 72, bottom = s.MarginBottom * 72;
 
