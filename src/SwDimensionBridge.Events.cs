@@ -108,7 +108,7 @@ namespace SOLVEpad
             }
 
             if (_swApp == null) return;
-            ModelDoc2 doc = _swApp.IActiveDoc2 as ModelDoc2;
+            ModelDoc2 doc = _swApp.IActiveDoc2;
             if (doc == null)
             {
                 Logger.LogDebugSource("SOLVEpad bridge: no active document to attach to", new EventId(), null);

@@ -202,7 +202,7 @@ namespace SOLVEpad
             {
                 // With no active document or no selection manager the method returns before
                 // PushDismissCard, so an existing card stays on screen.
-                ModelDoc2 doc = _swApp.IActiveDoc2 as ModelDoc2;
+                ModelDoc2 doc = _swApp.IActiveDoc2;
                 if (doc == null) return 0;
                 SelectionMgr sel = doc.SelectionManager as SelectionMgr;
                 if (sel == null) return 0;
@@ -1399,7 +1399,7 @@ namespace SOLVEpad
             if (string.IsNullOrEmpty(owner))
             {
                 // No owner to match: the active doc.
-                return _swApp.IActiveDoc2 as ModelDoc2;
+                return _swApp.IActiveDoc2;
             }
 
             try
@@ -1423,7 +1423,7 @@ namespace SOLVEpad
             }
             // Reached only when enumeration threw or gave no array; the active document then gets
             // the same owner and type test.
-            ModelDoc2 active = _swApp.IActiveDoc2 as ModelDoc2;
+            ModelDoc2 active = _swApp.IActiveDoc2;
             if (active != null && DocMatchesOwner(active, owner, requiredType)) return active;
             return null;
         }
@@ -1638,7 +1638,7 @@ namespace SOLVEpad
             if (doc == null) return false;
             try
             {
-                ModelDoc2 active = _swApp.IActiveDoc2 as ModelDoc2;
+                ModelDoc2 active = _swApp.IActiveDoc2;
                 if (active == null) return false;
                 string a = SafeGetPathName(active);
                 string d = SafeGetPathName(doc);

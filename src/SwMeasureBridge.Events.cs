@@ -122,7 +122,7 @@ namespace SOLVEpad
             DetachDocHandler();
             try
             {
-                ModelDoc2 doc = _swApp != null ? _swApp.IActiveDoc2 as ModelDoc2 : null;
+                ModelDoc2 doc = _swApp != null ? _swApp.IActiveDoc2 : null;
                 if (doc == null) return;
 
                 // The part, assembly and drawing events carry distinct delegate types, so each

@@ -267,9 +267,9 @@ namespace SOLVEpad
                     return;
                 }
 
-                ModelDoc2 doc = _swApp != null ? (ModelDoc2)_swApp.IActiveDoc2 : null;
+                ModelDoc2 doc = _swApp != null ? _swApp.IActiveDoc2 : null;
                 if (doc == null) { PushError("no-active-doc"); return; }
-                SelectionMgr sm = (SelectionMgr)doc.ISelectionManager;
+                SelectionMgr sm = doc.ISelectionManager;
 
                 // If the count cannot be read it stays 0, so any index takes the resync path
                 // below.
@@ -313,12 +313,12 @@ namespace SOLVEpad
         /// </summary>
         private void DumpOrCleared()
         {
-            ModelDoc2 doc = _swApp != null ? (ModelDoc2)_swApp.IActiveDoc2 : null;
+            ModelDoc2 doc = _swApp != null ? _swApp.IActiveDoc2 : null;
             int count = 0;
             try
             {
                 if (doc != null)
-                    count = ((SelectionMgr)doc.ISelectionManager).GetSelectedObjectCount2(-1);
+                    count = doc.ISelectionManager.GetSelectedObjectCount2(-1);
             }
             catch { }
             if (count > 0) Dump();
@@ -363,7 +363,7 @@ namespace SOLVEpad
             // refs[i-1] belongs to entity i.
             try
             {
-                sm = (SelectionMgr)doc.ISelectionManager;
+                sm = doc.ISelectionManager;
                 count = sm.GetSelectedObjectCount2(-1);
                 for (int i = 1; i <= count; i++)
                 {
@@ -562,7 +562,7 @@ namespace SOLVEpad
                     return;
                 }
 
-                SelectionMgr sm = (SelectionMgr)target.ISelectionManager;
+                SelectionMgr sm = target.ISelectionManager;
                 // After clearing, Select4(true, sd) appends each entity to the selection. Objects
                 // that are not Entity are silently left out, so selected can be lower than
                 // resolved.Count, as the log line shows.
@@ -599,7 +599,7 @@ namespace SOLVEpad
             if (doc == null) return false;
             try
             {
-                ModelDoc2 active = _swApp != null ? (ModelDoc2)_swApp.IActiveDoc2 : null;
+                ModelDoc2 active = _swApp != null ? _swApp.IActiveDoc2 : null;
                 if (active == null) return false;
                 string aPath = "";
                 string dPath = "";
@@ -671,7 +671,7 @@ namespace SOLVEpad
                     resolved.Add(obj);
                 }
 
-                SelectionMgr sm = (SelectionMgr)target.ISelectionManager;
+                SelectionMgr sm = target.ISelectionManager;
                 double value = 0;
                 bool hasValue = false;
                 bool calcOk = false;
@@ -985,7 +985,7 @@ namespace SOLVEpad
             string src = "";
             try
             {
-                ModelDoc2 doc = _swApp != null ? (ModelDoc2)_swApp.IActiveDoc2 : null;
+                ModelDoc2 doc = _swApp != null ? _swApp.IActiveDoc2 : null;
                 if (doc != null) src = doc.GetTitle() ?? "";
             }
             catch { }
@@ -1103,7 +1103,7 @@ namespace SOLVEpad
         {
             try
             {
-                ModelDoc2 doc = FindOpenDoc(docPath) ?? (_swApp.IActiveDoc2 as ModelDoc2);
+                ModelDoc2 doc = FindOpenDoc(docPath) ?? _swApp.IActiveDoc2;
                 if (doc != null) AttachRegenWatcher(doc);
             }
             catch (Exception ex)
@@ -1117,19 +1117,19 @@ namespace SOLVEpad
         {
             // Part, assembly and drawing rebuilds all funnel into the same debounce, keyed by the
             // active document's path.
-            DebounceRegen((ModelDoc2)_swApp.IActiveDoc2);
+            DebounceRegen(_swApp.IActiveDoc2);
             return 0;
         }
 
         private int OnRegenAsm(object feature)
         {
-            DebounceRegen((ModelDoc2)_swApp.IActiveDoc2);
+            DebounceRegen(_swApp.IActiveDoc2);
             return 0;
         }
 
         private int OnRegenDrw()
         {
-            DebounceRegen((ModelDoc2)_swApp.IActiveDoc2);
+            DebounceRegen(_swApp.IActiveDoc2);
             return 0;
         }
 
