@@ -1445,9 +1445,9 @@ namespace SOLVEpad
                 // Both the dimension-name suffix and the file extension are accepted; these codes
                 // are compared directly with ModelDoc2.GetType() in DocMatchesOwner and
                 // FindRelinkSuggestion.
-                case "part": case "sldprt": return 1;
-                case "assembly": case "sldasm": return 2;
-                case "drawing": case "slddrw": return 3;
+                case "part": case "sldprt": return (int)swDocumentTypes_e.swDocPART;
+                case "assembly": case "sldasm": return (int)swDocumentTypes_e.swDocASSEMBLY;
+                case "drawing": case "slddrw": return (int)swDocumentTypes_e.swDocDRAWING;
                 default: return 0;
             }
         }
@@ -1489,9 +1489,9 @@ namespace SOLVEpad
         {
             // Uses the same 1, 2, 3 codes as OwnerDocType, so both can feed the DocMatchesOwner
             // type gate.
-            if (typeName == "part") return 1;
-            if (typeName == "assembly") return 2;
-            if (typeName == "drawing") return 3;
+            if (typeName == "part") return (int)swDocumentTypes_e.swDocPART;
+            if (typeName == "assembly") return (int)swDocumentTypes_e.swDocASSEMBLY;
+            if (typeName == "drawing") return (int)swDocumentTypes_e.swDocDRAWING;
             return 0;
         }
 
