@@ -26,7 +26,7 @@ namespace SOLVEpad
 
         private readonly WebView2 mWebView;
         private const string AppUrl = "https://app.notesapp.example/?embed=solidworks";
-        private SwDimensionBridge mBridge;
+        private SwDimensionBridge mDimensionBridge;
         private SwInterfaceBridge mInterfaceBridge;
         private SwPropertyBridge mPropertyBridge;
         private SwExportBridge mExportBridge;
@@ -94,8 +94,8 @@ namespace SOLVEpad
                 // it loads.
                 mWebView.CoreWebView2.Navigate(AppUrl);
 
-                mBridge = new SwDimensionBridge(mWebView.CoreWebView2, this);
-                mBridge.Start();
+                mDimensionBridge = new SwDimensionBridge(mWebView.CoreWebView2, this);
+                mDimensionBridge.Start();
 
                 mInterfaceBridge = new SwInterfaceBridge(mWebView.CoreWebView2, this);
                 mInterfaceBridge.Start();
@@ -124,7 +124,7 @@ namespace SOLVEpad
             {
                 // Bridges go first, while the CoreWebView2 they were given is still alive, and
                 // each one is null if set-up stopped before reaching it.
-                mBridge?.Dispose();
+                mDimensionBridge?.Dispose();
                 mInterfaceBridge?.Dispose();
                 mPropertyBridge?.Dispose();
                 mExportBridge?.Dispose();
