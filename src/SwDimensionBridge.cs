@@ -1147,9 +1147,7 @@ namespace SOLVEpad
             string swName = "";
             int sep = path.IndexOf('\u001F');
             if (sep >= 0) { swName = path.Substring(sep + 1); path = path.Substring(0, sep); }
-            string capturedPath = path;
-            string capturedName = swName;
-            Action showDialog = () => SafeHandler("DoLocate", () => DoLocate(capturedPath, capturedName));
+            Action showDialog = () => SafeHandler("DoLocate", () => DoLocate(path, swName));
             try
             {
                 // The file dialog runs on the host control's thread: queued there when called from
@@ -1162,7 +1160,7 @@ namespace SOLVEpad
                 Logger.LogDebugSource("SOLVEpad bridge: locate marshal failed - " + ex.Message, new EventId(), null);
                 // If queuing fails, the page still receives onLocateResult with ok false and an
                 // empty new path.
-                PushLocateResult(capturedName, capturedPath, "", false);
+                PushLocateResult(swName, path, "", false);
             }
         }
 

@@ -164,7 +164,7 @@ namespace SOLVEpad
         private void PushAddinVersion()
         {
             if (_webView == null) { return; }
-            string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             string script =
                 "(function(){ " +
                 "if (window.solvepad && window.solvepad.onAddinVersion) {" +
