@@ -62,6 +62,9 @@ namespace SOLVEpad.Tests
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Dir, "data");
             psi.EnvironmentVariables["HOME"] = Dir;
             if (PathPrefix != null) psi.EnvironmentVariables["PATH"] = PathPrefix + ":" + Environment.GetEnvironmentVariable("PATH");
+            // Xvfb now and then refuses one of several programs connecting at once; such a run did
+            // nothing yet, so it is started again.
+            for (int attempt = 1; ; attempt++)
             using (var process = Process.Start(psi))
             {
                 var output = new StringBuilder();
@@ -81,9 +84,10 @@ namespace SOLVEpad.Tests
                 Errors = error.ToString();
                 Lines = Output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
                 ExitInfo = exited ? "exit " + process.ExitCode : "killed";
+                if (ExitInfo != "exit 0" && Errors.Contains("Could not open display") && attempt < 3) continue;
                 Assert.True(exited && process.ExitCode == 0, "program did not exit 0 (" + ExitInfo + "):\n" + Output + "\n" + error);
+                return this;
             }
-            return this;
         }
 
         /// <summary>The JSON arguments of every call the page received for a handler, in order.</summary>
