@@ -62,8 +62,8 @@ namespace SOLVEpad.Tests
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Dir, "data");
             psi.EnvironmentVariables["HOME"] = Dir;
             if (PathPrefix != null) psi.EnvironmentVariables["PATH"] = PathPrefix + ":" + Environment.GetEnvironmentVariable("PATH");
-            // Xvfb now and then refuses one of several programs connecting at once; such a run did
-            // nothing yet, so it is started again.
+            // With several programs connecting to Xvfb at once, one now and then fails to open the
+            // display; such a run did nothing yet, so it is started again.
             for (int attempt = 1; ; attempt++)
             using (var process = Process.Start(psi))
             {
